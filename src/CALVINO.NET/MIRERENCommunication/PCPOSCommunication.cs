@@ -1,0 +1,438 @@
+using Microsoft.VisualBasic;
+using Microsoft.VisualBasic.CompilerServices;
+using Microsoft.Win32;
+using System;
+using System.IO.Ports;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Windows.Forms;
+
+namespace MIREREN
+{
+    [ComClass("9d3ba75f-28a6-4b3e-9361-0947410b5dd5", "ba9644b6-ab60-43a1-b046-3fffb5aa3674", "3ae47138-9530-4782-b956-f5ed14d411df")]
+    [Guid("9d3ba75f-28a6-4b3e-9361-0947410b5dd5")]
+    [ClassInterface(ClassInterfaceType.None)]
+    public class clsCommunication : clsCommunication._clsCommunication
+    {
+        public const string ClassId = "9d3ba75f-28a6-4b3e-9361-0947410b5dd5";
+
+        public const string InterfaceId = "ba9644b6-ab60-43a1-b046-3fffb5aa3674";
+
+        public const string EventsId = "3ae47138-9530-4782-b956-f5ed14d411df";
+
+        private const string userRoot = "HKEY_CURRENT_USER";
+
+        private const string subkey = "PCPOS_Settings";
+
+        private const string keyName = "HKEY_CURRENT_USER\\PCPOS_Settings";
+
+        private static int _TimeOut;
+
+        private byte firstByte;
+
+        private static int _IPPort;
+
+        private static string _IPAddress;
+
+        private static clsCommunication.connectionType _connectionType;
+
+        public TcpClient tc;
+
+        public NetworkStream stm;
+
+        public SerialPort srPort;
+
+        private int port;
+
+        private int buadrate;
+
+        public byte[] bufOut;
+
+        [Guid("ba9644b6-ab60-43a1-b046-3fffb5aa3674")]
+        [ComVisible(true)]
+        public interface _clsCommunication
+        {
+            [DispId(1)]
+            int PortNumber { [DispId(1)] get; [DispId(1)] set; }
+
+            [DispId(2)]
+            int BaundRate { [DispId(2)] get; [DispId(2)] set; }
+
+            [DispId(3)]
+            int TimeOut { [DispId(3)] get; [DispId(3)] set; }
+
+            [DispId(4)]
+            int ConnType { [DispId(4)] get; [DispId(4)] set; }
+
+            [DispId(5)]
+            string IPAddress { [DispId(5)] get; [DispId(5)] set; }
+
+            [DispId(6)]
+            int IPPort { [DispId(6)] get; [DispId(6)] set; }
+
+            [DispId(7)]
+            int ethernetSendMessage(byte[] msg);
+
+            [DispId(8)]
+            byte[] ethernetRecieveMessage();
+
+            [DispId(9)]
+            bool open();
+
+            [DispId(10)]
+            void close(bool isExocurred = true);
+
+            [DispId(11)]
+            void send(byte[] buffer, int len);
+
+            [DispId(13)]
+            long GetNumberFromStringUsingSB(string theString);
+
+            [DispId(14)]
+            string[] getPorts();
+
+            [DispId(15)]
+            void DestructSrPort();
+
+            [DispId(16)]
+            void ConstructSrPort();
+        }
+
+        public enum connectionType
+        {
+            COM_USB,
+            ETHERNET
+        }
+
+        public int PortNumber
+        {
+            get
+            {
+                return Conversions.ToInteger(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", 1));
+            }
+            set
+            {
+                Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", value.ToString());
+            }
+        }
+
+        public int BaundRate
+        {
+            get
+            {
+                return Conversions.ToInteger(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "BuadRate", 1));
+            }
+            set
+            {
+                Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "BuadRate", value.ToString());
+            }
+        }
+
+        public int TimeOut
+        {
+            get
+            {
+                return clsCommunication._TimeOut;
+            }
+            set
+            {
+                bool flag = this.ConnType == 0;
+                if (flag)
+                {
+                    clsCommunication._TimeOut = 1;
+                }
+                else
+                {
+                    clsCommunication._TimeOut = value;
+                }
+            }
+        }
+
+        public int ConnType
+        {
+            get
+            {
+                return (int)clsCommunication._connectionType;
+            }
+            set
+            {
+                clsCommunication._connectionType = (clsCommunication.connectionType)value;
+            }
+        }
+
+        public string IPAddress
+        {
+            get
+            {
+                clsCommunication._IPAddress = Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "IPAddress", "0.0.0.0").ToString();
+                return clsCommunication._IPAddress;
+            }
+            set
+            {
+                clsCommunication._IPAddress = value;
+                Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "IPAddress", clsCommunication._IPAddress.ToString());
+            }
+        }
+
+        public int IPPort
+        {
+            get
+            {
+                clsCommunication._IPPort = Convert.ToInt32(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "IPPort", 1).ToString());
+                return clsCommunication._IPPort;
+            }
+            set
+            {
+                clsCommunication._IPPort = value;
+                Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "IPPort", clsCommunication._IPPort.ToString());
+            }
+        }
+
+        public clsCommunication()
+        {
+            bool flag = Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", -1), null, false), Operators.CompareObjectEqual(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", -1), -1, false)));
+            if (flag)
+            {
+                clsCommunication.COMSetting();
+            }
+            this.tc = new TcpClient();
+        }
+
+        public clsCommunication(int i)
+        {
+        }
+
+        public void ConstructSrPort()
+        {
+            string portName = "COM" + Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", 1).ToString();
+            int baudRate = Conversions.ToInteger(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "BuadRate", 115200).ToString());
+            this.srPort = new SerialPort(portName, baudRate, Parity.None, 8, StopBits.One);
+            this.srPort.WriteBufferSize = 4096;
+            this.srPort.ReadBufferSize = 2048;
+        }
+
+        public void DestructSrPort()
+        {
+            try
+            {
+                bool flag = this.srPort != null;
+                if (flag)
+                {
+                    bool isOpen = this.srPort.IsOpen;
+                    if (isOpen)
+                    {
+                        this.srPort.DiscardInBuffer();
+                        this.srPort.DiscardOutBuffer();
+                    }
+                    bool isOpen2 = this.srPort.IsOpen;
+                    if (isOpen2)
+                    {
+                        this.srPort.Close();
+                    }
+                    this.srPort = null;
+                }
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            this.srPort = null;
+        }
+
+        public static void COMSetting()
+        {
+            Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", 1);
+            Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "BuadRate", 115200);
+        }
+
+        public int ethernetSendMessage(byte[] msg)
+        {
+            try
+            {
+                bool flag = !this.tc.Connected;
+                if (flag)
+                {
+                    this.tc.Connect(this.IPAddress, this.IPPort);
+                }
+                bool connected = this.tc.Connected;
+                if (connected)
+                {
+                    this.stm = this.tc.GetStream();
+                    this.stm.Write(msg, 0, msg.Length);
+                    return 0;
+                }
+                return -1;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                this.tc.Close();
+                int result = -2;
+                ProjectData.ClearProjectError();
+                return result;
+            }
+        }
+
+        public byte[] ethernetRecieveMessage()
+        {
+            byte[] array = new byte[513];
+            byte[] result = new byte[0];
+            ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
+            byte[] result2;
+            try
+            {
+                this.stm.Read(array, 0, 512);
+                int num = int.Parse(aSCIIEncoding.GetString(array, 0, 3));
+                result = new byte[checked(num + 1)];
+                int num2 = checked(num + 2 + 1 - 1);
+                int num3 = 0 + 1;
+                int i = 3;
+                while ((num3 >> 31 ^ i) <= (num3 >> 31 ^ num2))
+                {
+                    result[checked(i - 3)] = array[i];
+                    i = checked(i + num3);
+                }
+                this.tc.Close();
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                this.tc.Close();
+                result2 = result;
+                ProjectData.ClearProjectError();
+                return result2;
+            }
+            result2 = result;
+            return result2;
+        }
+
+        public bool open()
+        {
+            bool result;
+            try
+            {
+                bool flag = this.ConnType == 0 && !this.srPort.IsOpen;
+                if (flag)
+                {
+                    this.srPort.WriteBufferSize = 4096;
+                    this.srPort.ReadBufferSize = 2048;
+                    this.srPort.Open();
+                }
+                result = true;
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                result = false;
+                ProjectData.ClearProjectError();
+            }
+            return result;
+        }
+
+        public void close(bool isExocurred = true)
+        {
+            try
+            {
+                bool flag = this.ConnType == 0;
+                if (flag)
+                {
+                    bool flag2 = this.srPort.IsOpen | isExocurred;
+                    if (flag2)
+                    {
+                        this.srPort.Close();
+                        this.srPort.Dispose();
+                    }
+                    else
+                    {
+                        bool connected = this.tc.Connected;
+                        if (connected)
+                        {
+                            this.stm.Close(500);
+                            this.tc.Close();
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        public void send(byte[] buffer, int len)
+        {
+            try
+            {
+                bool flag = this.ConnType == 0;
+                if (flag)
+                {
+                    this.srPort.DiscardOutBuffer();
+                    this.srPort.Write(buffer, 0, len);
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                this.close(true);
+                ProjectData.ClearProjectError();
+            }
+        }
+
+        private byte[] comreceive_sub()
+        {
+            try
+            {
+                int num = checked(this.srPort.BytesToRead + 1);
+                this.bufOut = new byte[checked(num - 1 + 1)];
+                this.bufOut[0] = this.firstByte;
+                int num2 = checked(num - 1);
+                for (int i = 1; i <= num2; i = checked(i + 1))
+                {
+                    this.bufOut[i] = checked((byte)this.srPort.ReadByte());
+                }
+            }
+            catch (Exception ex)
+            {
+                ProjectData.SetProjectError(ex);
+                this.bufOut = new byte[]
+                {
+                    1, 1, 1, 1, 1, 1, 1, 1, 1, 1,
+                    1, 1, 1, 1
+                };
+                ProjectData.ClearProjectError();
+            }
+            return this.bufOut;
+        }
+
+        public long GetNumberFromStringUsingSB(string theString)
+        {
+            StringBuilder stringBuilder = new StringBuilder(theString.Length);
+            foreach (char c in theString)
+            {
+                bool flag = char.IsDigit(c);
+                if (flag)
+                {
+                    stringBuilder.Append(c);
+                }
+            }
+            return long.Parse(stringBuilder.ToString());
+        }
+
+        public string[] getPorts()
+        {
+            string[] array = new string[checked(SerialPort.GetPortNames().Length - 1 + 1)];
+            int num = 0;
+            foreach (string theString in SerialPort.GetPortNames())
+            {
+                string[] array2 = array;
+                int num2 = num;
+                long numberFromStringUsingSB = this.GetNumberFromStringUsingSB(theString);
+                object value = numberFromStringUsingSB.ToString();
+                array2.SetValue(value, num2);
+                num = checked(num + 1);
+            }
+            return array;
+        }
+    }
+}
