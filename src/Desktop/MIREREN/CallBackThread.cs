@@ -1,0 +1,6 @@
+namespace MIREREN
+{
+    public class CallBackThread
+    {
+    }
+}
