@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.IO.Ports;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -2031,7 +2032,7 @@ namespace MIREREN
                                                 _response.IrSysTextStr = encoding.GetString(buffer, num54, num57);
                                                 try
                                                 {
-                                                    _response.TextStr = new clsIranSytemToUnicode().ConvertToUTF(buffer, num57);
+                                                    _response.TextStr = new clsIranSytemToUnicode().ConvertToUTF(buffer.Skip(num54).ToArray(), num57);
                                                 }
                                                 catch (Exception exception1)
                                                 {
@@ -2043,7 +2044,7 @@ namespace MIREREN
                                     }
                                 }
 
-                                num55 = num55 - num54;
+                                num55 = buffer.Length - num54;
                             }
                         }
                     }
@@ -2420,7 +2421,7 @@ namespace MIREREN
                                                 _response.IrSysTextStr = encoding.GetString(buffer, num54, num57);
                                                 try
                                                 {
-                                                    _response.TextStr = new clsIranSytemToUnicode().ConvertToUTF(buffer, num57);
+                                                    _response.TextStr = new clsIranSytemToUnicode().ConvertToUTF(buffer.Skip(num54).ToArray(), num57);
                                                 }
                                                 catch (Exception exception1)
                                                 {
@@ -2432,7 +2433,7 @@ namespace MIREREN
                                     }
                                 }
 
-                                num55 = num55 - num54;
+                                num55 = buffer.Length - num54;
                             }
                         }
                     }
