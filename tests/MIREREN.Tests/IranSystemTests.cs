@@ -31,7 +31,7 @@ namespace MIREREN.Tests
         public void PrintTextComesBackFromTheBytesOfTheMessage()
         {
             string text = "خرید 1500 ریال از فروشگاه ABC";
-            byte[] buffer = MessageTests.Sale("150000", text).CreateMessageBuf(1);
+            byte[] buffer = MessageTests.Request(clsMessage.MsgType.Sale, "150000", text).CreateMessageBuf(1);
 
             string printed = new clsIranSytemToUnicode().ConvertToUTF(buffer.Skip(45).ToArray(), 48);
 

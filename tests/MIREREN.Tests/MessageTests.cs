@@ -18,10 +18,10 @@ namespace MIREREN.Tests
             return Encoding.ASCII.GetBytes(text);
         }
 
-        internal static clsMessage Sale(string amount, string printStr = null)
+        internal static clsMessage Request(clsMessage.MsgType msgTyp, string amount, string printStr = null)
         {
-            clsMessage message = new clsMessage();
-            message.crequest.msgTyp = clsMessage.MsgType.Sale;
+            clsMessage message = new clsMessage { ShouldPreventTransaction = false };
+            message.crequest.msgTyp = msgTyp;
             message.crequest.terminalID = "12345678";
             message.crequest.amount = amount;
             message.crequest.printStr = printStr;
@@ -33,7 +33,7 @@ namespace MIREREN.Tests
         {
             Registry.SetValue(keyName, "stan", "000001");
 
-            byte[] buffer = Sale("150000").CreateMessageBuf(1);
+            byte[] buffer = Request(clsMessage.MsgType.Sale, "150000").CreateMessageBuf(1);
 
             byte[] expected = Ascii("TEJARAT_BANK0200" + "12345678" + "000000150000" + "000001" + new string(' ', 24))
                 .Concat(new byte[] { 0, 0, 0xc7, 0x5d, 0xc8, 0x1e, 0x98, 0xc7, 0x9e, 0x6a }).ToArray();
@@ -43,7 +43,7 @@ namespace MIREREN.Tests
         [Fact]
         public void SaleBufferCarriesThePrintTextInIranSystem()
         {
-            byte[] buffer = Sale("150000", "سلام").CreateMessageBuf(1);
+            byte[] buffer = Request(clsMessage.MsgType.Sale, "150000", "سلام").CreateMessageBuf(1);
 
             Assert.Equal("024", Encoding.ASCII.GetString(buffer, 42, 3));
             byte[] expected = Enumerable.Repeat((byte)0x20, 20).Concat(new byte[] { 0xF4, 0x91, 0xF3, 0xA8 }).ToArray();
@@ -57,7 +57,7 @@ namespace MIREREN.Tests
             message.request = new clsMessage.request_s { msgTyp = clsMessage.MsgType.BillPayment, terminalID = "12345678", amount = "1000", billID = "12345", paymentID = "1234567" };
             Assert.Empty(message.CreateMessageBuf(0));
 
-            Assert.Empty(Sale("0").CreateMessageBuf(1));
+            Assert.Empty(Request(clsMessage.MsgType.Sale, "0").CreateMessageBuf(1));
         }
 
         private static byte[] Reply(string msgType, string switchCode)
@@ -112,7 +112,8 @@ namespace MIREREN.Tests
         [Fact]
         public void SaleInsideThePreventionWindowIsRefused()
         {
-            clsMessage message = Sale("150000");
+            clsMessage message = Request(clsMessage.MsgType.Sale, "150000");
+            message.ShouldPreventTransaction = true;
             message.PreventTransactionStartTime = DateTime.Now.TimeOfDay - TimeSpan.FromMinutes(1);
             message.PreventTransactionEndTime = DateTime.Now.TimeOfDay + TimeSpan.FromMinutes(1);
 
