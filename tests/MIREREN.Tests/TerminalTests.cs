@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Microsoft.Win32;
 using MIREREN;
 using Stubs;
@@ -31,6 +34,28 @@ namespace MIREREN.Tests
         private static object Stan()
         {
             return Registry.GetValue(MessageTests.keyName, "stan", null);
+        }
+
+        // A terminal that takes one request, writes the given parts of an answer a moment apart, then stays silent.
+        private static void Peer(params string[] parts)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    client.GetStream().Read(new byte[1024], 0, 1024);
+                    foreach (string part in parts)
+                    {
+                        client.GetStream().Write(MessageTests.Ascii(part), 0, part.Length);
+                        Thread.Sleep(200);
+                    }
+                    Thread.Sleep(3000);
+                }
+                listener.Stop();
+            }) { IsBackground = true }.Start();
+            new clsCommunication { IPPort = ((IPEndPoint)listener.LocalEndpoint).Port };
         }
 
         private static clsMessage StructRequest(clsMessage.MsgType msgTyp, string amount)
@@ -121,11 +146,18 @@ namespace MIREREN.Tests
             Assert.Equal(0, MessageTests.Request(clsMessage.MsgType.Sale, "150000").CancelMessage(1));
 
             clsCommunication com = new clsCommunication();
-            Assert.Equal(0, com.ethernetSendMessage(MessageTests.Request(clsMessage.MsgType.BalanceInquiry, "0").CreateMessageBuf(1)));
-            string body = Encoding.ASCII.GetString(com.ethernetRecieveMessage());
-
-            Assert.StartsWith("TEJARAT_BANK023100001234567800000100000000010", body);
+            byte[] inquiry = MessageTests.Request(clsMessage.MsgType.BalanceInquiry, "0").CreateMessageBuf(1);
+            for (int i = 0; i < 2; i++)
+            {
+                Assert.Equal(0, com.ethernetSendMessage(inquiry));
+                string body = Encoding.ASCII.GetString(com.ethernetRecieveMessage());
+                Assert.StartsWith("TEJARAT_BANK023100001234567800000100000000010", body);
+            }
             Assert.Contains("0300 -> 00", log.ToString());
+
+            Peer("013rece", "ive error");
+            Assert.Equal(0, com.ethernetSendMessage(inquiry));
+            Assert.Equal("receive error\0", Encoding.ASCII.GetString(com.ethernetRecieveMessage()));
         }
     }
 }

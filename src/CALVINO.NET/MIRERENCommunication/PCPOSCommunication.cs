@@ -249,9 +249,11 @@ namespace MIREREN
         {
             try
             {
-                bool flag = !this.tc.Connected;
+                bool flag = this.tc.Client == null || !this.tc.Connected;
                 if (flag)
                 {
+                    this.tc.Close();
+                    this.tc = new TcpClient();
                     this.tc.Connect(this.IPAddress, this.IPPort);
                 }
                 bool connected = this.tc.Connected;
@@ -281,7 +283,16 @@ namespace MIREREN
             byte[] result2;
             try
             {
-                this.stm.Read(array, 0, 512);
+                int count = 0;
+                while (count < 3 || count < checked(int.Parse(aSCIIEncoding.GetString(array, 0, 3)) + 3))
+                {
+                    int read = this.stm.Read(array, count, checked(512 - count));
+                    if (read == 0)
+                    {
+                        throw new System.IO.EndOfStreamException();
+                    }
+                    count = checked(count + read);
+                }
                 int num = int.Parse(aSCIIEncoding.GetString(array, 0, 3));
                 result = new byte[checked(num + 1)];
                 int num2 = checked(num + 2 + 1 - 1);
@@ -342,14 +353,14 @@ namespace MIREREN
                         this.srPort.Close();
                         this.srPort.Dispose();
                     }
-                    else
+                }
+                else
+                {
+                    bool connected = this.tc.Connected;
+                    if (connected)
                     {
-                        bool connected = this.tc.Connected;
-                        if (connected)
-                        {
-                            this.stm.Close(500);
-                            this.tc.Close();
-                        }
+                        this.stm.Close(500);
+                        this.tc.Close();
                     }
                 }
             }
