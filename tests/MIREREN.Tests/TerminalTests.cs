@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Win32;
 using MIREREN;
 using Stubs;
@@ -58,6 +59,17 @@ namespace MIREREN.Tests
             new clsCommunication { IPPort = ((IPEndPoint)listener.LocalEndpoint).Port };
         }
 
+        // A sale that gives up on the terminal after a second.
+        private static int SaleAnsweredBy(params string[] parts)
+        {
+            Peer(parts);
+            clsMessage message = MessageTests.Request(clsMessage.MsgType.Sale, "150000");
+            message.CancelTimeout = 1;
+            Task<int> sale = Task.Run(() => message.SendMessage(1));
+            Assert.True(sale.Wait(5000));
+            return sale.Result;
+        }
+
         private static clsMessage StructRequest(clsMessage.MsgType msgTyp, string amount)
         {
             clsMessage message = new clsMessage { ShouldPreventTransaction = false };
@@ -76,6 +88,9 @@ namespace MIREREN.Tests
             Assert.Equal(new[] { "00", "12345678", "000000150000", "000100", "POS000000001", "1.0.0", text },
                 new[] { cresponse.SwitchResponseCode, cresponse.TerminalID, cresponse.Amount, cresponse.STAN, cresponse.POSSerialNo, cresponse.POSAppVersion, cresponse.TextStr.TrimEnd() });
             Assert.Equal("000101", Stan());
+
+            Assert.Equal(5, SaleAnsweredBy());
+            Assert.Equal(-1, SaleAnsweredBy("020TEJARAT_BANK09990000"));
         }
 
         [Fact]
@@ -135,6 +150,8 @@ namespace MIREREN.Tests
         [Fact]
         public void ZeroSaleIsNotSent()
         {
+            Assert.Equal(-1, MessageTests.Request(clsMessage.MsgType.Sale, "0").SendMessage(1));
+            new clsCommunication { ConnType = 0 };
             Assert.Equal(-1, MessageTests.Request(clsMessage.MsgType.Sale, "0").SendMessage(1));
 
             Assert.Empty(log.ToString());

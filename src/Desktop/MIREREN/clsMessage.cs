@@ -2730,6 +2730,7 @@ namespace MIREREN
             {
                 RecievedDataFlag = false;
                 TimerTick = false;
+                recievedLenght = 0;
                 _cresponse = new clsresponses();
                 if (CreateMessage(withClass) < 0)
                 {
@@ -2762,16 +2763,16 @@ namespace MIREREN
                     num = ethernetSendMessage(bufOrg);
                 }
 
-                if (com.ConnType == 0)
+                if (com.ConnType == 0 && num >= 0)
                 {
                     DateTime now = DateTime.Now;
                     while (true)
                     {
                         if (!TimerTick || !RecievedDataFlag)
                         {
-                            if ((DateTime.Now - now).Seconds >= CancelTimeout)
+                            if ((DateTime.Now - now).TotalSeconds >= CancelTimeout)
                             {
-                                CancelMessage(1);
+                                CancelMessage(withClass);
                                 num = 5;
                                 TimerTick = true;
                             }
@@ -2808,6 +2809,8 @@ namespace MIREREN
                         com.srPort.DiscardInBuffer();
                         com.srPort.DiscardOutBuffer();
                     }
+                    com.srPort.DataReceived -= new SerialDataReceivedEventHandler(SrPort_DataReceived);
+                    com.srPort.Close();
                     com.srPort = null;
                 }
                 throw exception1;
@@ -2862,6 +2865,7 @@ namespace MIREREN
                 {
                     ns.Write(msg, 0, msg.Length);
                     byte recieved = 0;
+                    DateTime now = DateTime.Now;
                     while (true)
                     {
                         if (ns.DataAvailable)
@@ -2898,6 +2902,7 @@ namespace MIREREN
                                     RecievedDataFlag = true;
                                     TimerTick = true;
                                     num = 2;
+                                    Client.Close();
                                     return num;
                                 }
                                 if ((EthrecievedBytesLen == MsgLen) && (EthernetParseMessage(RecievedBytes, WClass) == 0))
@@ -2913,8 +2918,19 @@ namespace MIREREN
                                     num = 0;
                                     break;
                                 }
+                                if (EthrecievedBytesLen == MsgLen)
+                                {
+                                    Client.Close();
+                                    break;
+                                }
                             }
                             EthrecievedBytesLen += 1;
+                        }
+                        else if (CancelTimeout > 0 && (DateTime.Now - now).TotalSeconds >= CancelTimeout)
+                        {
+                            Client.Close();
+                            num = 5;
+                            break;
                         }
                     }
                     EthrecievedBytesLen = 0;
