@@ -91,6 +91,7 @@ namespace MIREREN.Tests
 
             Assert.Equal(5, SaleAnsweredBy());
             Assert.Equal(-1, SaleAnsweredBy("020TEJARAT_BANK09990000"));
+            Assert.Equal(2, SaleAnsweredBy("013receive error"));
         }
 
         [Fact]

@@ -2918,7 +2918,7 @@ namespace MIREREN
                                     num = 0;
                                     break;
                                 }
-                                if (EthrecievedBytesLen == MsgLen)
+                                if (EthrecievedBytesLen == MsgLen + 2)
                                 {
                                     Client.Close();
                                     break;
