@@ -6,11 +6,16 @@ namespace MIREREN
     {
         public static void stdDES(byte[] output, byte[] input, byte[] key)
         {
-            DES provider = DES.Create();
-            provider.Mode = CipherMode.ECB;
-            provider.Padding = PaddingMode.None;
-            provider.Key = key;
-            provider.CreateEncryptor().TransformBlock(input, 0, 8, output, 0);
+            using (DES provider = DES.Create())
+            {
+                provider.Mode = CipherMode.ECB;
+                provider.Padding = PaddingMode.None;
+                provider.Key = key;
+                using (ICryptoTransform encryptor = provider.CreateEncryptor())
+                {
+                    encryptor.TransformBlock(input, 0, 8, output, 0);
+                }
+            }
         }
     }
 }

@@ -431,7 +431,8 @@ namespace MIREREN
             provider.KeySize = 64;
             provider.BlockSize = 64;
             provider.Key = key;
-            provider.CreateEncryptor();
+            provider.CreateEncryptor().Dispose();
+            provider.Dispose();
 
             // Round up buffer length to 8-byte boundary
             int num;
@@ -750,10 +751,10 @@ namespace MIREREN
                     int num = lst.Count - 2;
                     for (int i1 = ii; i1 <= num; i1++)
                     {
-                        str += lst[i1];
+                        str += lst[i1].Replace("C7", "90");
                     }
 
-                    string text2 = str.Replace("C7", "90");
+                    string text2 = str;
                     if (text2.Length % 48 != 0)
                     {
                         int count = 48 - (text2.Length % 48);
@@ -1018,10 +1019,10 @@ namespace MIREREN
                     int num = list.Count - 2;
                     for (int u = t2; u <= num; u++)
                     {
-                        Text2 = Text2 + list[u];
+                        Text2 = Text2 + list[u].Replace("C7", "90");
                     }
 
-                    string replaced = Text2.Replace("C7", "90");
+                    string replaced = Text2;
                     if (replaced.Length % 48 != 0)
                     {
                         int count = 48 - (replaced.Length % 48);
@@ -1325,10 +1326,10 @@ namespace MIREREN
                     int num2 = lst.Count - 2;
                     for (int i2 = ii; i2 <= num2; i2++)
                     {
-                        str += lst[i2];
+                        str += lst[i2].Replace("C7", "90");
                     }
 
-                    string text2 = str.Replace("C7", "90");
+                    string text2 = str;
                     if (text2.Length % 48 != 0)
                     {
                         int count = 48 - (text2.Length % 48);
@@ -1405,6 +1406,11 @@ namespace MIREREN
                     case MsgType.Cancelation:
                         bufApp(buffer, "0300");
                         break;
+                    case MsgType.ACK:
+                        bufApp(buffer, "0100");
+                        bufOrg = buffer.Take(bufferLen).ToArray();
+                        _messageLen = bufferLen;
+                        return bufOrg;
                 }
 
                 bufApp(buffer, _request.terminalID);
@@ -1584,10 +1590,10 @@ namespace MIREREN
                     int num21 = list.Count - 2;
                     for (int i1 = index1; i1 <= num21; i1++)
                     {
-                        Text2 = Text2 + list[i1];
+                        Text2 = Text2 + list[i1].Replace("C7", "90");
                     }
 
-                    string text3 = Text2.Replace("C7", "90");
+                    string text3 = Text2;
                     if (text3.Length % 48 != 0)
                     {
                         int count = 48 - (text3.Length % 48);
@@ -1658,6 +1664,11 @@ namespace MIREREN
                     case MsgType.Cancelation:
                         bufApp(buffer, "0300");
                         break;
+                    case MsgType.ACK:
+                        bufApp(buffer, "0100");
+                        bufOrg = buffer.Take(bufferLen).ToArray();
+                        _messageLen = bufferLen;
+                        return bufOrg;
                 }
 
                 bufApp(buffer, _crequest.terminalID);
