@@ -2774,6 +2774,7 @@ namespace MIREREN
                     num = ethernetSendMessage(bufOrg);
                 }
 
+                string amount = crequest.amount;
                 if (com.ConnType == 0 && num >= 0)
                 {
                     DateTime now = DateTime.Now;
@@ -2800,7 +2801,7 @@ namespace MIREREN
                     num = num2;
                 }
 
-                cresponse.Amount = crequest.amount;
+                cresponse.Amount = amount;
                 RecievedDataFlag = false;
                 TimerTick = false;
                 if (com.srPort != null)
