@@ -109,11 +109,11 @@ namespace MIREREN
         {
             get
             {
-                return Conversions.ToInteger(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", 1));
+                return Conversions.ToInteger(Registry.GetValue(keyName, "PortNumber", 1));
             }
             set
             {
-                Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", value.ToString());
+                Registry.SetValue(keyName, "PortNumber", value.ToString());
             }
         }
 
@@ -121,11 +121,11 @@ namespace MIREREN
         {
             get
             {
-                return Conversions.ToInteger(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "BuadRate", 1));
+                return Conversions.ToInteger(Registry.GetValue(keyName, "BuadRate", 1));
             }
             set
             {
-                Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "BuadRate", value.ToString());
+                Registry.SetValue(keyName, "BuadRate", value.ToString());
             }
         }
 
@@ -165,13 +165,13 @@ namespace MIREREN
         {
             get
             {
-                clsCommunication._IPAddress = Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "IPAddress", "0.0.0.0").ToString();
+                clsCommunication._IPAddress = Registry.GetValue(keyName, "IPAddress", "0.0.0.0").ToString();
                 return clsCommunication._IPAddress;
             }
             set
             {
                 clsCommunication._IPAddress = value;
-                Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "IPAddress", clsCommunication._IPAddress.ToString());
+                Registry.SetValue(keyName, "IPAddress", clsCommunication._IPAddress.ToString());
             }
         }
 
@@ -179,19 +179,19 @@ namespace MIREREN
         {
             get
             {
-                clsCommunication._IPPort = Convert.ToInt32(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "IPPort", 1).ToString());
+                clsCommunication._IPPort = Convert.ToInt32(Registry.GetValue(keyName, "IPPort", 1).ToString());
                 return clsCommunication._IPPort;
             }
             set
             {
                 clsCommunication._IPPort = value;
-                Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "IPPort", clsCommunication._IPPort.ToString());
+                Registry.SetValue(keyName, "IPPort", clsCommunication._IPPort.ToString());
             }
         }
 
         public clsCommunication()
         {
-            bool flag = Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", -1), null, false), Operators.CompareObjectEqual(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", -1), -1, false)));
+            bool flag = Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual(Registry.GetValue(keyName, "PortNumber", -1), null, false), Operators.CompareObjectEqual(Registry.GetValue(keyName, "PortNumber", -1), -1, false)));
             if (flag)
             {
                 clsCommunication.COMSetting();
@@ -205,8 +205,8 @@ namespace MIREREN
 
         public void ConstructSrPort()
         {
-            string portName = "COM" + Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", 1).ToString();
-            int baudRate = Conversions.ToInteger(Registry.GetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "BuadRate", 115200).ToString());
+            string portName = "COM" + Registry.GetValue(keyName, "PortNumber", 1).ToString();
+            int baudRate = Conversions.ToInteger(Registry.GetValue(keyName, "BuadRate", 115200).ToString());
             this.srPort = new SerialPort(portName, baudRate, Parity.None, 8, StopBits.One);
             this.srPort.WriteBufferSize = 4096;
             this.srPort.ReadBufferSize = 2048;
@@ -241,8 +241,8 @@ namespace MIREREN
 
         public static void COMSetting()
         {
-            Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "PortNumber", 1);
-            Registry.SetValue("HKEY_CURRENT_USER\\PCPOS_Settings", "BuadRate", 115200);
+            Registry.SetValue(keyName, "PortNumber", 1);
+            Registry.SetValue(keyName, "BuadRate", 115200);
         }
 
         public int ethernetSendMessage(byte[] msg)
