@@ -137,8 +137,7 @@ namespace MIREREN
             }
             set
             {
-                bool flag = this.ConnType == 0;
-                if (flag)
+                if (this.ConnType == 0)
                 {
                     clsCommunication._TimeOut = 1;
                 }
@@ -191,8 +190,7 @@ namespace MIREREN
 
         public clsCommunication()
         {
-            bool flag = Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual(Registry.GetValue(keyName, "PortNumber", -1), null, false), Operators.CompareObjectEqual(Registry.GetValue(keyName, "PortNumber", -1), -1, false)));
-            if (flag)
+            if (Conversions.ToBoolean(Operators.OrObject(Operators.CompareObjectEqual(Registry.GetValue(keyName, "PortNumber", -1), null, false), Operators.CompareObjectEqual(Registry.GetValue(keyName, "PortNumber", -1), -1, false))))
             {
                 clsCommunication.COMSetting();
             }
@@ -216,17 +214,14 @@ namespace MIREREN
         {
             try
             {
-                bool flag = this.srPort != null;
-                if (flag)
+                if (this.srPort != null)
                 {
-                    bool isOpen = this.srPort.IsOpen;
-                    if (isOpen)
+                    if (this.srPort.IsOpen)
                     {
                         this.srPort.DiscardInBuffer();
                         this.srPort.DiscardOutBuffer();
                     }
-                    bool isOpen2 = this.srPort.IsOpen;
-                    if (isOpen2)
+                    if (this.srPort.IsOpen)
                     {
                         this.srPort.Close();
                     }
@@ -249,15 +244,13 @@ namespace MIREREN
         {
             try
             {
-                bool flag = this.tc.Client == null || !this.tc.Connected;
-                if (flag)
+                if (this.tc.Client == null || !this.tc.Connected)
                 {
                     this.tc.Close();
                     this.tc = new TcpClient();
                     this.tc.Connect(this.IPAddress, this.IPPort);
                 }
-                bool connected = this.tc.Connected;
-                if (connected)
+                if (this.tc.Connected)
                 {
                     this.stm = this.tc.GetStream();
                     this.stm.Write(msg, 0, msg.Length);
@@ -322,8 +315,7 @@ namespace MIREREN
             bool result;
             try
             {
-                bool flag = this.ConnType == 0 && !this.srPort.IsOpen;
-                if (flag)
+                if (this.ConnType == 0 && !this.srPort.IsOpen)
                 {
                     this.srPort.WriteBufferSize = 4096;
                     this.srPort.ReadBufferSize = 2048;
@@ -344,11 +336,9 @@ namespace MIREREN
         {
             try
             {
-                bool flag = this.ConnType == 0;
-                if (flag)
+                if (this.ConnType == 0)
                 {
-                    bool flag2 = this.srPort.IsOpen | isExocurred;
-                    if (flag2)
+                    if (this.srPort.IsOpen | isExocurred)
                     {
                         this.srPort.Close();
                         this.srPort.Dispose();
@@ -356,8 +346,7 @@ namespace MIREREN
                 }
                 else
                 {
-                    bool connected = this.tc.Connected;
-                    if (connected)
+                    if (this.tc.Connected)
                     {
                         this.stm.Close(500);
                         this.tc.Close();
@@ -375,8 +364,7 @@ namespace MIREREN
         {
             try
             {
-                bool flag = this.ConnType == 0;
-                if (flag)
+                if (this.ConnType == 0)
                 {
                     this.srPort.DiscardOutBuffer();
                     this.srPort.Write(buffer, 0, len);
@@ -421,8 +409,7 @@ namespace MIREREN
             StringBuilder stringBuilder = new StringBuilder(theString.Length);
             foreach (char c in theString)
             {
-                bool flag = char.IsDigit(c);
-                if (flag)
+                if (char.IsDigit(c))
                 {
                     stringBuilder.Append(c);
                 }
