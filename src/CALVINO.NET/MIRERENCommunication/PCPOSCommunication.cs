@@ -272,29 +272,24 @@ namespace MIREREN
         {
             byte[] array = new byte[513];
             byte[] result = new byte[0];
-            ASCIIEncoding aSCIIEncoding = new ASCIIEncoding();
-            byte[] result2;
+            ASCIIEncoding encoding = new ASCIIEncoding();
             try
             {
                 int count = 0;
-                while (count < 3 || count < checked(int.Parse(aSCIIEncoding.GetString(array, 0, 3)) + 3))
+                while (count < 3 || count < int.Parse(encoding.GetString(array, 0, 3)) + 3)
                 {
-                    int read = this.stm.Read(array, count, checked(512 - count));
+                    int read = this.stm.Read(array, count, 512 - count);
                     if (read == 0)
                     {
                         throw new System.IO.EndOfStreamException();
                     }
-                    count = checked(count + read);
+                    count += read;
                 }
-                int num = int.Parse(aSCIIEncoding.GetString(array, 0, 3));
-                result = new byte[checked(num + 1)];
-                int num2 = checked(num + 2 + 1 - 1);
-                int num3 = 0 + 1;
-                int i = 3;
-                while ((num3 >> 31 ^ i) <= (num3 >> 31 ^ num2))
+                int num = int.Parse(encoding.GetString(array, 0, 3));
+                result = new byte[num + 1];
+                for (int i = 3; i <= num + 2; i++)
                 {
-                    result[checked(i - 3)] = array[i];
-                    i = checked(i + num3);
+                    result[i - 3] = array[i];
                 }
                 this.tc.Close();
             }
@@ -302,12 +297,9 @@ namespace MIREREN
             {
                 ProjectData.SetProjectError(ex);
                 this.tc.Close();
-                result2 = result;
                 ProjectData.ClearProjectError();
-                return result2;
             }
-            result2 = result;
-            return result2;
+            return result;
         }
 
         public bool open()
@@ -382,11 +374,10 @@ namespace MIREREN
         {
             try
             {
-                int num = checked(this.srPort.BytesToRead + 1);
-                this.bufOut = new byte[checked(num - 1 + 1)];
+                int num = this.srPort.BytesToRead + 1;
+                this.bufOut = new byte[num];
                 this.bufOut[0] = this.firstByte;
-                int num2 = checked(num - 1);
-                for (int i = 1; i <= num2; i = checked(i + 1))
+                for (int i = 1; i < num; i++)
                 {
                     this.bufOut[i] = checked((byte)this.srPort.ReadByte());
                 }
@@ -419,16 +410,12 @@ namespace MIREREN
 
         public string[] getPorts()
         {
-            string[] array = new string[checked(SerialPort.GetPortNames().Length - 1 + 1)];
+            string[] array = new string[SerialPort.GetPortNames().Length];
             int num = 0;
             foreach (string theString in SerialPort.GetPortNames())
             {
-                string[] array2 = array;
-                int num2 = num;
-                long numberFromStringUsingSB = this.GetNumberFromStringUsingSB(theString);
-                object value = numberFromStringUsingSB.ToString();
-                array2.SetValue(value, num2);
-                num = checked(num + 1);
+                array[num] = this.GetNumberFromStringUsingSB(theString).ToString();
+                num++;
             }
             return array;
         }
