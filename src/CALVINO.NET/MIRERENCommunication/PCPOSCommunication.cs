@@ -258,13 +258,10 @@ namespace MIREREN
                 }
                 return -1;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ProjectData.SetProjectError(ex);
                 this.tc.Close();
-                int result = -2;
-                ProjectData.ClearProjectError();
-                return result;
+                return -2;
             }
         }
 
@@ -293,11 +290,9 @@ namespace MIREREN
                 }
                 this.tc.Close();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ProjectData.SetProjectError(ex);
                 this.tc.Close();
-                ProjectData.ClearProjectError();
             }
             return result;
         }
@@ -315,11 +310,9 @@ namespace MIREREN
                 }
                 result = true;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ProjectData.SetProjectError(ex);
                 result = false;
-                ProjectData.ClearProjectError();
             }
             return result;
         }
@@ -345,10 +338,8 @@ namespace MIREREN
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ProjectData.SetProjectError(ex);
-                ProjectData.ClearProjectError();
             }
         }
 
@@ -362,11 +353,9 @@ namespace MIREREN
                     this.srPort.Write(buffer, 0, len);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ProjectData.SetProjectError(ex);
                 this.close(true);
-                ProjectData.ClearProjectError();
             }
         }
 
@@ -382,15 +371,13 @@ namespace MIREREN
                     this.bufOut[i] = checked((byte)this.srPort.ReadByte());
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                ProjectData.SetProjectError(ex);
                 this.bufOut = new byte[]
                 {
                     1, 1, 1, 1, 1, 1, 1, 1, 1, 1,
                     1, 1, 1, 1
                 };
-                ProjectData.ClearProjectError();
             }
             return this.bufOut;
         }
