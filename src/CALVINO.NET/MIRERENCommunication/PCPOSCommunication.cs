@@ -137,7 +137,7 @@ namespace MIREREN
             }
             set
             {
-                if (this.ConnType == 0)
+                if (this.ConnType == (int)connectionType.COM_USB)
                 {
                     clsCommunication._TimeOut = 1;
                 }
@@ -302,7 +302,7 @@ namespace MIREREN
             bool result;
             try
             {
-                if (this.ConnType == 0 && !this.srPort.IsOpen)
+                if (this.ConnType == (int)connectionType.COM_USB && !this.srPort.IsOpen)
                 {
                     this.srPort.WriteBufferSize = 4096;
                     this.srPort.ReadBufferSize = 2048;
@@ -321,7 +321,7 @@ namespace MIREREN
         {
             try
             {
-                if (this.ConnType == 0)
+                if (this.ConnType == (int)connectionType.COM_USB)
                 {
                     if (this.srPort.IsOpen | isExocurred)
                     {
@@ -347,7 +347,7 @@ namespace MIREREN
         {
             try
             {
-                if (this.ConnType == 0)
+                if (this.ConnType == (int)connectionType.COM_USB)
                 {
                     this.srPort.DiscardOutBuffer();
                     this.srPort.Write(buffer, 0, len);

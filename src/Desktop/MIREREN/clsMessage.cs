@@ -2265,7 +2265,7 @@ namespace MIREREN
             {
                 ASCIIEncoding encoding = new ASCIIEncoding();
                 int MsgStartIndex = 0;
-                if (com.ConnType == 1)
+                if (com.ConnType == (int)clsCommunication.connectionType.ETHERNET)
                 {
                     MsgStartIndex = 2;
                 }
@@ -2678,7 +2678,7 @@ namespace MIREREN
             {
                 CancelMessage = -1;
             }
-            else if (com.ConnType == 0)
+            else if (com.ConnType == (int)clsCommunication.connectionType.COM_USB)
             {
                 if (!com.srPort.IsOpen)
                 {
@@ -2747,7 +2747,7 @@ namespace MIREREN
                 {
                     num = -1;
                 }
-                else if (com.ConnType == 0)
+                else if (com.ConnType == (int)clsCommunication.connectionType.COM_USB)
                 {
                     Exception ex = new Exception(Encoding.UTF8.GetString(bufOrg));
                     TextLog("sended data \r\n" + ex.Message);
@@ -2775,7 +2775,7 @@ namespace MIREREN
                 }
 
                 string amount = crequest.amount;
-                if (com.ConnType == 0 && num >= 0)
+                if (com.ConnType == (int)clsCommunication.connectionType.COM_USB && num >= 0)
                 {
                     DateTime now = DateTime.Now;
                     while (true)
@@ -2839,7 +2839,7 @@ namespace MIREREN
                 {
                     TempData[offset] = RecievedData[offset];
                 }
-                byte[] recievedData = (com.ConnType == 0) ? TempData : com.ethernetRecieveMessage();
+                byte[] recievedData = (com.ConnType == (int)clsCommunication.connectionType.COM_USB) ? TempData : com.ethernetRecieveMessage();
                 if (recievedData == null)
                 {
                     return -1;
