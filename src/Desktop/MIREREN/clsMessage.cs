@@ -714,7 +714,6 @@ namespace MIREREN
 
         private int CreateMessage(int withClass)
         {
-            int CreateMessage;
             byte[] buffer = new byte[1025];
             byte[] macBuffer = new byte[] { 1, 1, 1, 1, 1, 1, 1, 1 };
             ASCIIEncoding encoding = new ASCIIEncoding();
@@ -839,8 +838,7 @@ namespace MIREREN
                             bufOrg[i16] = buffer[i16];
                         }
                         _messageLen = bufferLen;
-                        CreateMessage = bufOrg.Length;
-                        return CreateMessage;
+                        return bufOrg.Length;
                     }
 
                     bufApp(buffer, _request.terminalID);
@@ -1108,8 +1106,7 @@ namespace MIREREN
                             bufOrg[i2] = buffer[i2];
                         }
                         _messageLen = bufferLen;
-                        CreateMessage = bufOrg.Length;
-                        return CreateMessage;
+                        return bufOrg.Length;
                     }
 
                     bufApp(buffer, _crequest.terminalID);
@@ -1287,13 +1284,11 @@ namespace MIREREN
             }
 
             _messageLen = bufferLen;
-            CreateMessage = bufOrg.Length;
-            return CreateMessage;
+            return bufOrg.Length;
         }
 
         public byte[] CreateMessageBuf(int withClass)
         {
-            byte[] CreateMessageBuf;
             byte[] buffer = new byte[0x401];
             byte[] macBuffer = new byte[] { 1, 1, 1, 1, 1, 1, 1, 1 };
             new ASCIIEncoding();
@@ -1361,14 +1356,12 @@ namespace MIREREN
 
                 if (_request.msgTyp == MsgType.Sale && (_request.amount == "000000000000"))
                 {
-                    CreateMessageBuf = new byte[0];
-                    return CreateMessageBuf;
+                    return new byte[0];
                 }
 
                 if ((_request.msgTyp == MsgType.BillPayment) && (_request.billID.Trim().Length < 6 || _request.paymentID.Trim().Length < 6))
                 {
-                    CreateMessageBuf = new byte[0];
-                    return CreateMessageBuf;
+                    return new byte[0];
                 }
 
                 string str4 = "TEJARAT_BANK";
@@ -1625,8 +1618,7 @@ namespace MIREREN
 
                 if (_crequest.msgTyp == MsgType.Sale && (_crequest.amount == "000000000000"))
                 {
-                    CreateMessageBuf = new byte[0];
-                    return CreateMessageBuf;
+                    return new byte[0];
                 }
 
                 string str4 = "TEJARAT_BANK";
@@ -1843,8 +1835,7 @@ namespace MIREREN
                 bufOrg[m] = buffer[m];
             }
             _messageLen = bufferLen;
-            CreateMessageBuf = bufOrg;
-            return CreateMessageBuf;
+            return bufOrg;
         }
 
         public void memcpy(byte[] desArray, byte[] srcArray, int srcArrayPos, int length)
@@ -2659,7 +2650,6 @@ namespace MIREREN
 
         public int CancelMessage(int withClass)
         {
-            int CancelMessage;
             if (withClass == 0)
             {
                 _request.msgTyp = MsgType.Cancelation;
@@ -2676,7 +2666,7 @@ namespace MIREREN
             }
             if (CreateMessage(withClass) < 0)
             {
-                CancelMessage = -1;
+                return -1;
             }
             else if (com.ConnType == (int)clsCommunication.connectionType.COM_USB)
             {
@@ -2689,18 +2679,17 @@ namespace MIREREN
                 if (com.srPort.IsOpen)
                 {
                     com.send(bufOrg, bufferLen);
-                    CancelMessage = 0;
+                    return 0;
                 }
                 else
                 {
-                    CancelMessage = -2;
+                    return -2;
                 }
             }
             else
             {
-                CancelMessage = com.ethernetSendMessage(bufOrg);
+                return com.ethernetSendMessage(bufOrg);
             }
-            return CancelMessage;
         }
 
         private void TextLog(Exception ex)
