@@ -276,8 +276,7 @@ namespace MIREREN
 
                 if (ReceiveMessage(WClass) == 0)
                 {
-                    Exception exception1 = new Exception(Encoding.UTF8.GetString(RecievedData));
-                    TextLog("received data \r\n" + exception1.Message);
+                    TextLog("received data \r\n" + Encoding.UTF8.GetString(RecievedData));
                     if (cresponse != null && !string.IsNullOrEmpty(cresponse.AppResponseCode))
                     {
                         TextLog("app response code is: \r\n" + cresponse.AppResponseCode);
@@ -716,7 +715,6 @@ namespace MIREREN
         {
             byte[] buffer = new byte[1025];
             byte[] macBuffer = new byte[] { 1, 1, 1, 1, 1, 1, 1, 1 };
-            ASCIIEncoding encoding = new ASCIIEncoding();
             byte[] arraytoadd = new byte[0];
 
             WClass = withClass;
@@ -1291,7 +1289,6 @@ namespace MIREREN
         {
             byte[] buffer = new byte[0x401];
             byte[] macBuffer = new byte[] { 1, 1, 1, 1, 1, 1, 1, 1 };
-            new ASCIIEncoding();
             byte[] arraytoadd = new byte[0];
 
             bufReset(buffer, 0x400);
@@ -2674,8 +2671,7 @@ namespace MIREREN
                 {
                     com.srPort.Open();
                 }
-                Exception exception1 = new Exception(Encoding.UTF8.GetString(bufOrg));
-                TextLog(exception1);
+                TextLog(new Exception(Encoding.UTF8.GetString(bufOrg)));
                 if (com.srPort.IsOpen)
                 {
                     com.send(bufOrg, bufferLen);
@@ -2738,8 +2734,7 @@ namespace MIREREN
                 }
                 else if (com.ConnType == (int)clsCommunication.connectionType.COM_USB)
                 {
-                    Exception ex = new Exception(Encoding.UTF8.GetString(bufOrg));
-                    TextLog("sended data \r\n" + ex.Message);
+                    TextLog("sended data \r\n" + Encoding.UTF8.GetString(bufOrg));
                     if (com.srPort == null)
                     {
                         com.ConstructSrPort();
@@ -2876,10 +2871,9 @@ namespace MIREREN
                             {
                                 continue;
                             }
-                            byte NonZero = 0;
                             if (EthrecievedBytesLen < 3)
                             {
-                                if (recieved != NonZero)
+                                if (recieved != 0)
                                 {
                                     len[EthrecievedBytesLen] = recieved;
                                 }
@@ -2908,8 +2902,7 @@ namespace MIREREN
                                 }
                                 if ((EthrecievedBytesLen == MsgLen) && (EthernetParseMessage(RecievedBytes, WClass) == 0))
                                 {
-                                    Exception ex = new Exception("received: \r\n" + Encoding.UTF8.GetString(RecievedBytes));
-                                    TextLog(ex.Message);
+                                    TextLog("received: \r\n" + Encoding.UTF8.GetString(RecievedBytes));
                                     if (cresponse != null && !string.IsNullOrEmpty(cresponse.AppResponseCode))
                                     {
                                         TextLog("app response code is: \r\n" + cresponse.AppResponseCode);
