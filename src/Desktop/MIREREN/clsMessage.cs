@@ -722,7 +722,6 @@ namespace MIREREN
 
             if (withClass == 0)
             {
-                // ---- method == 0 : uses _request
                 _request.terminalID = _request.terminalID.PadLeft(8, '0');
                 _request.amount = _request.amount.PadLeft(12, '0');
 
@@ -994,7 +993,6 @@ namespace MIREREN
             }
             else
             {
-                // ---- method != 0 : uses _crequest
                 _crequest.terminalID = _crequest.terminalID.PadLeft(8, '0');
                 _crequest.amount = _crequest.amount.PadLeft(12, '0');
 
@@ -1295,8 +1293,6 @@ namespace MIREREN
 
             if (withClass == 0)
             {
-                // ---- method == 0 : uses _request
-
                 _request.terminalID = _request.terminalID.PadLeft(8, '0');
                 _request.amount = _request.amount.PadLeft(12, '0');
 
@@ -1557,8 +1553,6 @@ namespace MIREREN
             }
             else
             {
-                // ---- method != 0 : uses _crequest
-
                 _crequest.terminalID = _crequest.terminalID.PadLeft(8, '0');
                 _crequest.amount = _crequest.amount.PadLeft(12, '0');
 
