@@ -363,7 +363,7 @@ namespace MIREREN
             int i = 0;
             for (int s = 0; s <= str.Length - 1; s += 2)
             {
-                byte b1 = (byte)((byte)sArray[s] << 4);
+                byte b1 = (byte)(sArray[s] << 4);
                 byte b2 = (byte)(sArray[s + 1] - '0');
                 bData[i] = (byte)(b1 + b2);
                 i += 1;
@@ -380,7 +380,7 @@ namespace MIREREN
             {
                 byte b = buf[i];
                 byte s1 = (byte)((b >> 4) + 48);
-                byte s2 = (byte)((byte)(b & 15) + 48);
+                byte s2 = (byte)((b & 15) + 48);
 
                 sArray[i * 2] = s1;
                 sArray[i * 2 + 1] = s2;
@@ -828,7 +828,7 @@ namespace MIREREN
 
                     if (_request.msgTyp == MsgType.ACK | _request.msgTyp == MsgType.Cancelation)
                     {
-                        bufOrg = new byte[bufferLen - 1 + 1];
+                        bufOrg = new byte[bufferLen];
                         int i15 = bufferLen - 1;
                         for (int i16 = 0; i16 <= i15; i16++)
                         {
@@ -928,7 +928,7 @@ namespace MIREREN
                             bufApp(buffer, _request.MultiAccTableVerData.PadLeft(4, '0'));
                         }
                     }
-                    else if ((((_request.msgTyp == MsgType.Sale) & _request.MultiAccEnable)))
+                    else if (_request.msgTyp == MsgType.Sale & _request.MultiAccEnable)
                     {
                         int billIDLen = _request.MultiAccData.Length;
                         string str14 = billIDLen.ToString().PadLeft(4, '0');
@@ -1095,7 +1095,7 @@ namespace MIREREN
 
                     if (_crequest.msgTyp == MsgType.ACK | _crequest.msgTyp == MsgType.Cancelation)
                     {
-                        bufOrg = new byte[bufferLen - 1 + 1];
+                        bufOrg = new byte[bufferLen];
                         int num5 = bufferLen - 1;
                         for (int i2 = 0; i2 <= num5; i2++)
                         {
@@ -1196,7 +1196,7 @@ namespace MIREREN
                             bufApp(buffer, _crequest.MultiAccTableVerData.PadLeft(4, '0'));
                         }
                     }
-                    else if ((((_crequest.msgTyp == MsgType.Sale) & _crequest.MultiAccEnable)))
+                    else if (_crequest.msgTyp == MsgType.Sale & _crequest.MultiAccEnable)
                     {
                         int num6 = _crequest.MultiAccData.Length;
                         string str12 = num6.ToString().PadLeft(4, '0');
@@ -1272,7 +1272,7 @@ namespace MIREREN
             bufApp(buffer, macBuffer);
 
             // Build final buffer from buffer[0..bufferLen-1]
-            bufOrg = new byte[bufferLen - 1 + 1];
+            bufOrg = new byte[bufferLen];
             int numTo = bufferLen - 1;
             for (int i = 0; i <= numTo; i++)
             {
@@ -1329,15 +1329,15 @@ namespace MIREREN
                     }
 
                     int num3 = _request.printStr.Length;
-                    arraytoadd = new byte[(int)(Math.Round((double)num3 / 2.0 + 2.0)) + 1];
-                    double num7 = (double)num3 / 2.0;
+                    arraytoadd = new byte[(int)Math.Round(num3 / 2d + 2d) + 1];
+                    double num7 = num3 / 2d;
                     string num8 = num7.ToString().PadLeft(3, '0');
                     arraytoadd[0] = Convert.ToByte(num8[0]);
                     arraytoadd[1] = Convert.ToByte(num8[1]);
                     arraytoadd[2] = Convert.ToByte(num8[2]);
 
                     int i10 = 0;
-                    int num9 = (int)(Math.Round((double)num3 / 2.0 - 1.0));
+                    int num9 = (int)Math.Round(num3 / 2d - 1d);
                     for (int i11 = 0; i11 <= num9; i11++)
                     {
                         arraytoadd[i11 + 3] = Convert.ToByte(_request.printStr.Substring(i10, 2), 16);
@@ -1489,7 +1489,7 @@ namespace MIREREN
                         bufApp(buffer, _request.MultiAccTableVerData.PadLeft(4, '0'));
                     }
                 }
-                else if ((((_request.msgTyp == MsgType.Sale) & _request.MultiAccEnable)))
+                else if (_request.msgTyp == MsgType.Sale & _request.MultiAccEnable)
                 {
                     int num11 = _request.MultiAccData.Length;
                     string str13 = num11.ToString().PadLeft(4, '0');
@@ -1589,15 +1589,15 @@ namespace MIREREN
                     }
 
                     int len = _crequest.printStr.Length;
-                    arraytoadd = new byte[(int)(Math.Round((double)len / 2.0 + 2.0)) + 1];
-                    double num7 = (double)len / 2.0;
+                    arraytoadd = new byte[(int)Math.Round(len / 2d + 2d) + 1];
+                    double num7 = len / 2d;
                     string num8 = num7.ToString().PadLeft(3, '0');
                     arraytoadd[0] = Convert.ToByte(num8[0]);
                     arraytoadd[1] = Convert.ToByte(num8[1]);
                     arraytoadd[2] = Convert.ToByte(num8[2]);
 
                     int r2 = 0;
-                    int num9 = (int)(Math.Round((double)len / 2.0 - 1.0));
+                    int num9 = (int)Math.Round(len / 2d - 1d);
                     for (int s2 = 0; s2 <= num9; s2++)
                     {
                         arraytoadd[s2 + 3] = Convert.ToByte(_crequest.printStr.Substring(r2, 2), 16);
@@ -1744,7 +1744,7 @@ namespace MIREREN
                         bufApp(buffer, _crequest.MultiAccTableVerData.PadLeft(4, '0'));
                     }
                 }
-                else if ((((_crequest.msgTyp == MsgType.Sale) & _crequest.MultiAccEnable)))
+                else if (_crequest.msgTyp == MsgType.Sale & _crequest.MultiAccEnable)
                 {
                     int num29 = _crequest.MultiAccData.Length;
                     string str12 = num29.ToString().PadLeft(4, '0');
@@ -1818,7 +1818,7 @@ namespace MIREREN
 
             bufApp(buffer, macBuffer);
 
-            bufOrg = new byte[bufferLen - 1 + 1];
+            bufOrg = new byte[bufferLen];
             int idx = bufferLen - 1;
             int k1 = 0;
             for (int m = k1; m <= idx; m++)
@@ -1868,7 +1868,7 @@ namespace MIREREN
                     return -1;
                 }
 
-                byte[] macBuffer = new byte[(buffer.Length - 9) + 1];
+                byte[] macBuffer = new byte[buffer.Length - 8];
                 try
                 {
                     int num30 = buffer.Length - 9;
@@ -1951,7 +1951,7 @@ namespace MIREREN
                             }
                             else if (_response.msgTyp == MsgType.Sale && _request.MultiAccEnable)
                             {
-                                addBuffer = new byte[num47 - 1 + 1];
+                                addBuffer = new byte[num47];
                                 int num52 = num47 - 1;
                                 for (int num53 = 0; num53 <= num52; num53++)
                                 {
@@ -2112,7 +2112,7 @@ namespace MIREREN
                             }
                             else if (_cresponse.msgTyp == MsgType.Sale && _crequest.MultiAccEnable)
                             {
-                                addBuffer = new byte[num18 - 1 + 1];
+                                addBuffer = new byte[num18];
                                 int maxOffset = num18 - 1;
                                 for (int addOffset = 0; addOffset <= maxOffset; addOffset++)
                                 {
@@ -2257,7 +2257,7 @@ namespace MIREREN
                     return -1;
                 }
 
-                byte[] macBuffer = new byte[(buffer.Length - 9) + 1];
+                byte[] macBuffer = new byte[buffer.Length - 8];
                 try
                 {
                     int num30 = buffer.Length - 9;
@@ -2340,7 +2340,7 @@ namespace MIREREN
                             }
                             else if (_response.msgTyp == MsgType.Sale && _request.MultiAccEnable)
                             {
-                                addBuffer = new byte[num47 - 1 + 1];
+                                addBuffer = new byte[num47];
                                 int num52 = num47 - 1;
                                 for (int num53 = 0; num53 <= num52; num53++)
                                 {
@@ -2501,7 +2501,7 @@ namespace MIREREN
                             }
                             else if (_cresponse.msgTyp == MsgType.Sale && _crequest.MultiAccEnable)
                             {
-                                addBuffer = new byte[num18 - 1 + 1];
+                                addBuffer = new byte[num18];
                                 int maxOffset = num18 - 1;
                                 for (int addOffset = 0; addOffset <= maxOffset; addOffset++)
                                 {
