@@ -183,7 +183,7 @@ namespace MIREREN
             public string POSAppVersion;
         }
 
-        private int num = 1000;
+        private int sendResult = 1000;
         private const string userRoot = "HKEY_CURRENT_USER";
         private const string subkey = "PCPOS_Settings";
         private const string keyName = userRoot + @"\" + subkey;
@@ -264,7 +264,7 @@ namespace MIREREN
                 {
                     RecievedDataFlag = true;
                     TimerTick = true;
-                    num = 2;
+                    sendResult = 2;
                     return;
                 }
 
@@ -2715,7 +2715,7 @@ namespace MIREREN
                 return SwitchPreventTransactionCode;
             }
 
-            num = 1000;
+            sendResult = 1000;
             try
             {
                 RecievedDataFlag = false;
@@ -2724,7 +2724,7 @@ namespace MIREREN
                 _cresponse = new clsresponses();
                 if (CreateMessage(withClass) < 0)
                 {
-                    num = -1;
+                    sendResult = -1;
                 }
                 else if (com.ConnType == (int)clsCommunication.connectionType.COM_USB)
                 {
@@ -2744,16 +2744,16 @@ namespace MIREREN
                     }
                     else
                     {
-                        num = -2;
+                        sendResult = -2;
                     }
                 }
                 else
                 {
-                    num = ethernetSendMessage(bufOrg);
+                    sendResult = ethernetSendMessage(bufOrg);
                 }
 
                 string amount = crequest.amount;
-                if (com.ConnType == (int)clsCommunication.connectionType.COM_USB && num >= 0)
+                if (com.ConnType == (int)clsCommunication.connectionType.COM_USB && sendResult >= 0)
                 {
                     DateTime now = DateTime.Now;
                     while (true)
@@ -2763,7 +2763,7 @@ namespace MIREREN
                             if ((DateTime.Now - now).TotalSeconds >= CancelTimeout)
                             {
                                 CancelMessage(withClass);
-                                num = 5;
+                                sendResult = 5;
                                 TimerTick = true;
                             }
                         }
@@ -2774,9 +2774,9 @@ namespace MIREREN
                     }
                 }
 
-                if ((num != 5) && int.TryParse(cresponse.AppResponseCode, out int num2))
+                if ((sendResult != 5) && int.TryParse(cresponse.AppResponseCode, out int appResponseCode))
                 {
-                    num = num2;
+                    sendResult = appResponseCode;
                 }
 
                 cresponse.Amount = amount;
@@ -2787,7 +2787,7 @@ namespace MIREREN
                     com.srPort.DataReceived -= new SerialDataReceivedEventHandler(SrPort_DataReceived);
                     com.DestructSrPort();
                 }
-                return num;
+                return sendResult;
             }
             catch (Exception exception1)
             {
@@ -2840,7 +2840,7 @@ namespace MIREREN
 
         public int ethernetSendMessage(byte[] msg)
         {
-            num = -1;
+            sendResult = -1;
             byte[] RecievedBytes = null;
             TcpClient Client = new TcpClient();
             int EthrecievedBytesLen = 0;
@@ -2890,9 +2890,9 @@ namespace MIREREN
                                 {
                                     RecievedDataFlag = true;
                                     TimerTick = true;
-                                    num = 2;
+                                    sendResult = 2;
                                     Client.Close();
-                                    return num;
+                                    return sendResult;
                                 }
                                 if ((EthrecievedBytesLen == MsgLen) && (EthernetParseMessage(RecievedBytes, WClass) == 0))
                                 {
@@ -2903,7 +2903,7 @@ namespace MIREREN
                                     }
                                     Client.Close();
                                     Client = null;
-                                    num = 0;
+                                    sendResult = 0;
                                     break;
                                 }
                                 if (EthrecievedBytesLen == MsgLen + 2)
@@ -2917,7 +2917,7 @@ namespace MIREREN
                         else if (CancelTimeout > 0 && (DateTime.Now - now).TotalSeconds >= CancelTimeout)
                         {
                             Client.Close();
-                            num = 5;
+                            sendResult = 5;
                             break;
                         }
                     }
@@ -2927,7 +2927,7 @@ namespace MIREREN
                 }
                 else
                 {
-                    num = -1;
+                    sendResult = -1;
                 }
             }
             catch (Exception)
@@ -2944,10 +2944,10 @@ namespace MIREREN
                 catch
                 {
                 }
-                num = -2;
+                sendResult = -2;
             }
 
-            return num;
+            return sendResult;
         }
 
         private bool PreventTransaction()
