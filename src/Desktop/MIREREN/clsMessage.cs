@@ -392,13 +392,10 @@ namespace MIREREN
         private byte[] xore(byte[] data1, byte[] data2, int size)
         {
             byte[] ret = new byte[8];
-            int max = size - 1;
 
-            for (int i = 0; i <= max; i++)
+            for (int i = 0; i < size; i++)
             {
-                int num2 = data1[i];
-                int num3 = data2[i];
-                ret[i] = (byte)(num2 ^ num3);
+                ret[i] = (byte)(data1[i] ^ data2[i]);
             }
             return ret;
         }
@@ -422,7 +419,7 @@ namespace MIREREN
 
         private int generateMAC(byte[] data, byte[] key, ref byte[] mac)
         {
-            byte[] registry = new byte[8];
+            byte[] block = new byte[8];
             byte[] bufferTemp = new byte[16];
 
             DES provider = DES.Create();
@@ -434,14 +431,14 @@ namespace MIREREN
             provider.Dispose();
 
             // Round up buffer length to 8-byte boundary
-            int num;
+            int paddedLen;
             if (bufferLen % 8 != 0)
             {
-                num = bufferLen + 8 - (bufferLen % 8);
+                paddedLen = bufferLen + 8 - (bufferLen % 8);
             }
             else
             {
-                num = bufferLen;
+                paddedLen = bufferLen;
             }
 
             int k = 0;
@@ -452,19 +449,17 @@ namespace MIREREN
             }
             while (k <= 7);
 
-            int lastIndex = num - 1;
-            int i1 = 0;
-            for (int i = i1; i <= lastIndex; i += 8)
+            for (int i = 0; i < paddedLen; i += 8)
             {
                 int j = 0;
                 do
                 {
-                    registry[j] = (i + j >= data.Length) ? (byte)0 : data[i + j];
+                    block[j] = (i + j >= data.Length) ? (byte)0 : data[i + j];
                     j += 1;
                 }
                 while (j <= 7);
 
-                byte[] localxore = xore(bufferTemp, registry, 8);
+                byte[] localxore = xore(bufferTemp, block, 8);
                 Encryption.stdDES(bufferTemp, localxore, key);
             }
 
