@@ -991,11 +991,11 @@ namespace MIREREN
                 _crequest.terminalID = _crequest.terminalID.PadLeft(8, '0');
                 _crequest.amount = _crequest.amount.PadLeft(12, '0');
 
-                bool flag2;
+                bool Utfflag;
                 if (_crequest.printStr == null || _crequest.printStr.Length == 0)
                 {
                     _crequest.printStr = " ".PadRight(24, ' ');
-                    flag2 = false;
+                    Utfflag = false;
                 }
                 else
                 {
@@ -1038,7 +1038,7 @@ namespace MIREREN
                         index += 2;
                     }
 
-                    flag2 = true;
+                    Utfflag = true;
                 }
 
                 if (_crequest.msgTyp == MsgType.Sale && (_crequest.amount == "000000000000"))
@@ -1113,7 +1113,7 @@ namespace MIREREN
 
                     bufApp(buffer, getStan());
 
-                    if (flag2)
+                    if (Utfflag)
                     {
                         bufApp(buffer, arraytoadd);
                     }
@@ -1551,12 +1551,12 @@ namespace MIREREN
                 _crequest.terminalID = _crequest.terminalID.PadLeft(8, '0');
                 _crequest.amount = _crequest.amount.PadLeft(12, '0');
 
-                bool flag2;
+                bool Utfflag;
 
                 if (_crequest.printStr == null || _crequest.printStr.Length == 0)
                 {
                     _crequest.printStr = " ".PadRight(24, ' ');
-                    flag2 = false;
+                    Utfflag = false;
                 }
                 else
                 {
@@ -1599,7 +1599,7 @@ namespace MIREREN
                         r2 += 2;
                     }
 
-                    flag2 = true;
+                    Utfflag = true;
                 }
 
                 if (_crequest.msgTyp == MsgType.Sale && (_crequest.amount == "000000000000"))
@@ -1662,7 +1662,7 @@ namespace MIREREN
 
                 bufApp(buffer, getStan());
 
-                if (flag2)
+                if (Utfflag)
                 {
                     bufApp(buffer, arraytoadd);
                 }
