@@ -780,18 +780,17 @@ namespace MIREREN
                 }
                 else
                 {
-                    string str4 = "TEJARAT_BANK";
-                    int bankId = _request.bankId;
-                    switch (bankId)
+                    string bankName = "TEJARAT_BANK";
+                    switch (_request.bankId)
                     {
-                        case 1: str4 = "TEJARAT_BANK"; break;
-                        case 2: str4 = "Day_Bank    "; break;
-                        case 3: str4 = "PasargadBank"; break;
-                        case 4: str4 = "_KESHAVARZI_"; break;
-                        case 5: str4 = "_MABNA_CARD_"; break;
+                        case 1: bankName = "TEJARAT_BANK"; break;
+                        case 2: bankName = "Day_Bank    "; break;
+                        case 3: bankName = "PasargadBank"; break;
+                        case 4: bankName = "_KESHAVARZI_"; break;
+                        case 5: bankName = "_MABNA_CARD_"; break;
                     }
 
-                    bufApp(buffer, str4);
+                    bufApp(buffer, bankName);
 
                     switch (_request.msgTyp)
                     {
@@ -1047,18 +1046,17 @@ namespace MIREREN
                 }
                 else
                 {
-                    string str3 = "TEJARAT_BANK";
-                    int bankId = _crequest.bankId;
-                    switch (bankId)
+                    string bankName = "TEJARAT_BANK";
+                    switch (_crequest.bankId)
                     {
-                        case 1: str3 = "TEJARAT_BANK"; break;
-                        case 2: str3 = "Day_Bank    "; break;
-                        case 3: str3 = "PasargadBank"; break;
-                        case 4: str3 = "_KESHAVARZI_"; break;
-                        case 5: str3 = "_MABNA_CARD_"; break;
+                        case 1: bankName = "TEJARAT_BANK"; break;
+                        case 2: bankName = "Day_Bank    "; break;
+                        case 3: bankName = "PasargadBank"; break;
+                        case 4: bankName = "_KESHAVARZI_"; break;
+                        case 5: bankName = "_MABNA_CARD_"; break;
                     }
 
-                    bufApp(buffer, str3);
+                    bufApp(buffer, bankName);
 
                     switch (_crequest.msgTyp)
                     {
@@ -1352,17 +1350,16 @@ namespace MIREREN
                     return new byte[0];
                 }
 
-                string str4 = "TEJARAT_BANK";
-                int bankId = _request.bankId;
-                switch (bankId)
+                string bankName = "TEJARAT_BANK";
+                switch (_request.bankId)
                 {
-                    case 1: str4 = "TEJARAT_BANK"; break;
-                    case 2: str4 = "Day_Bank    "; break;
-                    case 3: str4 = "PasargadBank"; break;
-                    case 4: str4 = "_KESHAVARZI_"; break;
-                    case 5: str4 = "_MABNA_CARD_"; break;
+                    case 1: bankName = "TEJARAT_BANK"; break;
+                    case 2: bankName = "Day_Bank    "; break;
+                    case 3: bankName = "PasargadBank"; break;
+                    case 4: bankName = "_KESHAVARZI_"; break;
+                    case 5: bankName = "_MABNA_CARD_"; break;
                 }
-                bufApp(buffer, str4);
+                bufApp(buffer, bankName);
 
                 switch (_request.msgTyp)
                 {
@@ -1607,17 +1604,16 @@ namespace MIREREN
                     return new byte[0];
                 }
 
-                string str4 = "TEJARAT_BANK";
-                int bankId = _crequest.bankId;
-                switch (bankId)
+                string bankName = "TEJARAT_BANK";
+                switch (_crequest.bankId)
                 {
-                    case 1: str4 = "TEJARAT_BANK"; break;
-                    case 2: str4 = "Day_Bank    "; break;
-                    case 3: str4 = "PasargadBank"; break;
-                    case 4: str4 = "_KESHAVARZI_"; break;
-                    case 5: str4 = "_MABNA_CARD_"; break;
+                    case 1: bankName = "TEJARAT_BANK"; break;
+                    case 2: bankName = "Day_Bank    "; break;
+                    case 3: bankName = "PasargadBank"; break;
+                    case 4: bankName = "_KESHAVARZI_"; break;
+                    case 5: bankName = "_MABNA_CARD_"; break;
                 }
-                bufApp(buffer, str4);
+                bufApp(buffer, bankName);
 
                 switch (_crequest.msgTyp)
                 {
