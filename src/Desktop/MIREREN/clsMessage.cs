@@ -480,33 +480,27 @@ namespace MIREREN
             ASCIIEncoding encoding = new ASCIIEncoding();
             byte[] bytes = encoding.GetBytes(field);
 
-            int i = 0;
-            int num = field.Length - 1;
-            for (int i1 = i; i1 <= num; i1++)
+            for (int i = 0; i < field.Length; i++)
             {
-                buf[bufferLen + i1] = bytes[i1];
+                buf[bufferLen + i] = bytes[i];
             }
             bufferLen += field.Length;
         }
 
         private void bufApp(byte[] buf, byte[] field)
         {
-            int i = 0;
-            int num = field.Length - 1;
-            for (int i1 = i; i1 <= num; i1++)
+            for (int i = 0; i < field.Length; i++)
             {
-                buf[bufferLen + i1] = field[i1];
+                buf[bufferLen + i] = field[i];
             }
             bufferLen += field.Length;
         }
 
         private void bufReset(byte[] buf, int len)
         {
-            int i = 0;
-            int num = len - 1;
-            for (int i1 = i; i1 <= num; i1++)
+            for (int i = 0; i < len; i++)
             {
-                buf[i1] = 0;
+                buf[i] = 0;
             }
             bufferLen = 0;
         }
@@ -560,8 +554,7 @@ namespace MIREREN
         private string padString(string data, int len, string str, char padding)
         {
             int num = (int)Math.Round(len / 2d);
-            int i = 1;
-            for (int i1 = i; i1 <= num; i1++)
+            for (int i1 = 1; i1 <= num; i1++)
             {
                 switch (padding)
                 {
@@ -738,9 +731,7 @@ namespace MIREREN
                     string printStr = reversing(_request.printStr);
                     List<string> lst = irCls.get_Unicode_To_IranSystem(printStr);
 
-                    int ii = 1;
-                    int num = lst.Count - 2;
-                    for (int i1 = ii; i1 <= num; i1++)
+                    for (int i1 = 1; i1 <= lst.Count - 2; i1++)
                     {
                         str += lst[i1].Replace("C7", "90");
                     }
@@ -1003,9 +994,7 @@ namespace MIREREN
                     string printStr = reversing(_crequest.printStr);
                     List<string> list = irCls.get_Unicode_To_IranSystem(printStr);
 
-                    int t2 = 1;
-                    int num = list.Count - 2;
-                    for (int u = t2; u <= num; u++)
+                    for (int u = 1; u <= list.Count - 2; u++)
                     {
                         Text2 = Text2 + list[u].Replace("C7", "90");
                     }
@@ -1303,9 +1292,7 @@ namespace MIREREN
                     string printStr = reversing(_request.printStr);
                     List<string> lst = irCls.get_Unicode_To_IranSystem(printStr);
 
-                    int ii = 1;
-                    int num2 = lst.Count - 2;
-                    for (int i2 = ii; i2 <= num2; i2++)
+                    for (int i2 = 1; i2 <= lst.Count - 2; i2++)
                     {
                         str += lst[i2].Replace("C7", "90");
                     }
@@ -1562,9 +1549,7 @@ namespace MIREREN
                     string printStr2 = reversing(_crequest.printStr);
                     List<string> list = irCls2.get_Unicode_To_IranSystem(printStr2);
 
-                    int index1 = 1;
-                    int num21 = list.Count - 2;
-                    for (int i1 = index1; i1 <= num21; i1++)
+                    for (int i1 = 1; i1 <= list.Count - 2; i1++)
                     {
                         Text2 = Text2 + list[i1].Replace("C7", "90");
                     }
@@ -1810,9 +1795,7 @@ namespace MIREREN
             bufApp(buffer, macBuffer);
 
             bufOrg = new byte[bufferLen];
-            int idx = bufferLen - 1;
-            int k1 = 0;
-            for (int m = k1; m <= idx; m++)
+            for (int m = 0; m < bufferLen; m++)
             {
                 bufOrg[m] = buffer[m];
             }
@@ -1823,10 +1806,7 @@ namespace MIREREN
         public void memcpy(byte[] desArray, byte[] srcArray, int srcArrayPos, int length)
         {
             int i = 0;
-            int num2 = srcArrayPos;
-            int num = srcArrayPos + length - 1;
-            int i1 = num2;
-            for (int i2 = i1; i2 <= num; i2++)
+            for (int i2 = srcArrayPos; i2 < srcArrayPos + length; i2++)
             {
                 desArray[i] = srcArray[i2];
                 i += 1;
