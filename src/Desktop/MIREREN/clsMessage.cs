@@ -727,16 +727,15 @@ namespace MIREREN
                 else
                 {
                     clsIranSystem irCls = new clsIranSystem();
-                    string str = "";
+                    string text2 = "";
                     string printStr = reversing(_request.printStr);
                     List<string> lst = irCls.get_Unicode_To_IranSystem(printStr);
 
                     for (int i1 = 1; i1 <= lst.Count - 2; i1++)
                     {
-                        str += lst[i1].Replace("C7", "90");
+                        text2 += lst[i1].Replace("C7", "90");
                     }
 
-                    string text2 = str;
                     if (text2.Length % 48 != 0)
                     {
                         int count = 48 - (text2.Length % 48);
@@ -990,16 +989,15 @@ namespace MIREREN
                 else
                 {
                     clsIranSystem irCls = new clsIranSystem();
-                    string Text2 = "";
+                    string replaced = "";
                     string printStr = reversing(_crequest.printStr);
                     List<string> list = irCls.get_Unicode_To_IranSystem(printStr);
 
                     for (int u = 1; u <= list.Count - 2; u++)
                     {
-                        Text2 = Text2 + list[u].Replace("C7", "90");
+                        replaced = replaced + list[u].Replace("C7", "90");
                     }
 
-                    string replaced = Text2;
                     if (replaced.Length % 48 != 0)
                     {
                         int count = 48 - (replaced.Length % 48);
@@ -1288,16 +1286,15 @@ namespace MIREREN
                 else
                 {
                     clsIranSystem irCls = new clsIranSystem();
-                    string str = "";
+                    string text2 = "";
                     string printStr = reversing(_request.printStr);
                     List<string> lst = irCls.get_Unicode_To_IranSystem(printStr);
 
                     for (int i2 = 1; i2 <= lst.Count - 2; i2++)
                     {
-                        str += lst[i2].Replace("C7", "90");
+                        text2 += lst[i2].Replace("C7", "90");
                     }
 
-                    string text2 = str;
                     if (text2.Length % 48 != 0)
                     {
                         int count = 48 - (text2.Length % 48);
@@ -1545,16 +1542,15 @@ namespace MIREREN
                 else
                 {
                     clsIranSystem irCls2 = new clsIranSystem();
-                    string Text2 = "";
+                    string text3 = "";
                     string printStr2 = reversing(_crequest.printStr);
                     List<string> list = irCls2.get_Unicode_To_IranSystem(printStr2);
 
                     for (int i1 = 1; i1 <= list.Count - 2; i1++)
                     {
-                        Text2 = Text2 + list[i1].Replace("C7", "90");
+                        text3 = text3 + list[i1].Replace("C7", "90");
                     }
 
-                    string text3 = Text2;
                     if (text3.Length % 48 != 0)
                     {
                         int count = 48 - (text3.Length % 48);
