@@ -329,13 +329,10 @@ namespace MIREREN
                         this.srPort.Dispose();
                     }
                 }
-                else
+                else if (this.tc.Connected)
                 {
-                    if (this.tc.Connected)
-                    {
-                        this.stm.Close(500);
-                        this.tc.Close();
-                    }
+                    this.stm.Close(500);
+                    this.tc.Close();
                 }
             }
             catch (Exception)
